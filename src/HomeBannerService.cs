@@ -2,11 +2,14 @@ using System.Text.Json.Nodes;
 using HomeBanner.Server;
 using Microsoft.Extensions.DependencyInjection;
 using TG.Agent.Common.Dtos.Cms;
-using TG.Agent.Common.Dtos.Mcp;
 using TG.Agent.Common.Dtos.Plugins;
 using TG.Agent.Plugins;
 
 namespace HomeBanner.Server;
+
+public sealed record HomeBannerRequest(string Requirement, int Width, int Height, string? BackgroundImageUrl, string TextPlacement);
+public sealed record HomeBannerResult(string PngBase64, string DesignJson, int Width, int Height);
+
 /// <summary>
 /// Turns a banner request into an AI-proposed design, checks the design, and renders it.
 /// </summary>
@@ -26,7 +29,7 @@ public sealed class HomeBannerService(IPluginHostServices host, HomeBannerRender
         ct.ThrowIfCancellationRequested();
         var ai = host.Services.GetRequiredService<IPluginAiService>();
         var configuration = await settings.ReadAsync(timeout.Token);
-        const string instruction = "设计一张精美的网站首页幻灯片 Banner。只返回 JSON，结构为 background（#RRGGBB字符串）和 elements（1-32个元素数组）。"
+        var instruction = "设计一张精美的网站首页幻灯片 Banner。只返回 JSON，结构为 background（#RRGGBB字符串）和 elements（1-32个元素数组）。"
             + "每个元素必填 kind（text、rectangle、ellipse）、x、y、width、height（0-1归一化坐标，宽高大于0，不能越界）、color（#RRGGBB）。"
             + "text 元素另含 text（1-500字符）、fontSize（10-400像素）、bold（布尔）、align（left/center/right）。按数组顺序绘制：背景图形在前，文字在后。"
             + "必须至少有一个文字元素，文字区域之间不得重叠，留白充足，字号适合目标像素尺寸。用户指定的标题和副标题必须原样使用，不编造品牌或事实。"
