@@ -39,8 +39,7 @@ public sealed class RuleTests
     {
         using var renderer = new HomeBannerRenderer();
         var png = await renderer.RenderAsync(Design(0.1f, 0.4f, 0.3f), 640, 360, CancellationToken.None);
-        var info = TestHost.Identify(png);
-        Assert.Equal((640, 360, "image/png"), (info.Width, info.Height, info.Metadata.DecodedImageFormat?.DefaultMimeType));
+        Assert.Equal((640, 360, "image/png"), TestHost.Describe(png));
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             renderer.RenderAsync(Design(0.1f, 0.05f, 0.05f, new string('字', 200)), 640, 360, CancellationToken.None));
     }

@@ -55,7 +55,11 @@ public sealed class TestHost : IDisposable
         return "/cms-media/" + name;
     }
 
-    public static ImageInfo Identify(byte[] bytes) => Image.Identify(bytes);
+    public static (int Width, int Height, string? Type) Describe(byte[] bytes)
+    {
+        var info = Image.Identify(bytes);
+        return (info.Width, info.Height, info.Metadata.DecodedImageFormat?.DefaultMimeType);
+    }
 
     public void Dispose()
     {
