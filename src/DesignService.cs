@@ -66,7 +66,7 @@ public sealed class DesignService
             _=configuration.Settings.Message;
             // Resolved from the provider per call rather than injected, so HomeBannerService is
             // scoped to the same scope as this service.
-            var result=await services.GetRequiredService<HomeBannerService>().GenerateAsync(new HomeBannerRequest(request.Requirement,request.Width,request.Height,request.BackgroundImageUrl,request.TextPlacement),timeout.Token);
+            var result=await services.GetRequiredService<HomeBannerService>().GenerateAsync(new HomeBannerRequest(request.Requirement,request.Width,request.Height,request.BackgroundImageUrl,request.TextPlacement,request.ProductImageUrl),timeout.Token);
             timeout.Token.ThrowIfCancellationRequested();
             return new DesignResult(result.PngBase64,"image/png",result.Width,result.Height);
         }finally{ gate.Slots.Release(); }

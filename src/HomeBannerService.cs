@@ -7,7 +7,7 @@ using TG.Agent.Plugins;
 
 namespace HomeBanner.Server;
 
-public sealed record HomeBannerRequest(string Requirement, int Width, int Height, string? BackgroundImageUrl, string TextPlacement);
+public sealed record HomeBannerRequest(string Requirement, int Width, int Height, string? BackgroundImageUrl, string TextPlacement, string? ProductImageUrl = null);
 public sealed record HomeBannerResult(string PngBase64, string DesignJson, int Width, int Height);
 
 /// <summary>
@@ -46,8 +46,9 @@ public sealed class HomeBannerService(IPluginHostServices host, HomeBannerRender
             ["textArea"] = area is null ? null : new JsonObject { ["x"] = area.X, ["y"] = area.Y,
                 ["width"] = area.Width, ["height"] = area.Height } }.ToJsonString();
         // The background URL is passed to the model so it can arrange the layout around the
-        // photo's subject, and the same image bytes are then drawn underneath.
-        var model = await ai.CompleteJsonAsync(instruction, context, request.BackgroundImageUrl is null ? [] : [request.BackgroundImageUrl], timeout.Token);
+        // photo's subject, and the same image bytes are then drawn underneath; a product photo's
+        // URL is passed after it.
+        var model = await ai.CompleteJsonAsync(instruction, context, new[] { request.BackgroundImageUrl, request.ProductImageUrl }.OfType<string>().ToArray(), timeout.Token);
         // The model's output is parsed and checked both structurally and against the requested
         // text area before anything is drawn, so a malformed reply fails here.
         var design = HomeBannerDesignParser.Parse(model.ToJsonString());

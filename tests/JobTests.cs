@@ -26,13 +26,15 @@ public sealed class JobTests
     [Fact]
     public async Task Banner_tool_draws_text_over_the_background_saves_it_and_needs_a_background()
     {
-        using var host = new TestHost();
+        var ai = new TestHost.RecordingAiService();
+        using var host = new TestHost(services => services.AddSingleton<IPluginAiService>(ai));
         using var scope = host.Services.CreateScope();
         var tool = scope.ServiceProvider.GetServices<IPluginToolProvider>().SelectMany(p => p.GetTools()).Single(t => t.Name == PluginIdentity.Tool);
         var arguments = new AIFunctionArguments
         {
             ["requirement"] = "春季新品发布会\n全场八折", ["fileName"] = "spring.png", ["altText"] = "春季新品",
             ["width"] = 1280, ["height"] = 400, ["backgroundImageUrl"] = host.AddBackground(),
+            ["productImageUrl"] = "/cms-media/product.png",
         };
         var result = JsonDocument.Parse(((JsonElement)(await tool.InvokeAsync(arguments))!).GetString()!).RootElement;
         Assert.Equal("spring.png", result.GetProperty("fileName").GetString());
@@ -41,6 +43,7 @@ public sealed class JobTests
         using var image = Image.Load<Rgba32>(bytes);
         Assert.Equal(Color.LightSkyBlue.ToPixel<Rgba32>(), image[2, 2]);
         Assert.Contains(Enumerable.Range(0, 600).SelectMany(x => Enumerable.Range(60, 140).Select(y => image[x, y])), p => p.R < 100 && p.G < 100);
+        Assert.Equal(["/cms-media/background.png", "/cms-media/product.png"], ai.ImageUrls);
 
         arguments.Remove("backgroundImageUrl");
         await Assert.ThrowsAnyAsync<ArgumentException>(() => tool.InvokeAsync(arguments).AsTask());

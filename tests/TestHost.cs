@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using HomeBanner.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -8,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using TG.Agent.Host;
+using TG.Agent.Plugins;
 
 namespace HomeBanner.Tests;
 
@@ -22,9 +24,11 @@ public sealed class TestHost : IDisposable
     public ServiceProvider Services { get; }
     private readonly RequestDelegate pipeline;
 
-    public TestHost()
+    /// <param name="configure">Replaces host services after the stand-ins are registered.</param>
+    public TestHost(Action<IServiceCollection>? configure = null)
     {
         var services = new ServiceCollection().AddPluginHost(Path.Combine(Directory, "data"), Media);
+        configure?.Invoke(services);
         var module = new PluginModule();
         module.ConfigureServices(services, new ConfigurationBuilder().Build());
         Services = services.BuildServiceProvider();
@@ -53,6 +57,17 @@ public sealed class TestHost : IDisposable
         using var image = new Image<Rgba32>(800, 400, Color.LightSkyBlue);
         image.SaveAsPng(Path.Combine(Media, name));
         return "/cms-media/" + name;
+    }
+
+    /// <summary>The stand-in AI service, keeping the image URLs that each call hands to the model.</summary>
+    public sealed class RecordingAiService : IPluginAiService
+    {
+        public List<string> ImageUrls { get; } = [];
+        public Task<JsonNode> CompleteJsonAsync(string instruction, string context, IReadOnlyList<string> imageUrls, CancellationToken ct)
+        {
+            ImageUrls.AddRange(imageUrls);
+            return new DesignAiService().CompleteJsonAsync(instruction, context, imageUrls, ct);
+        }
     }
 
     public static (int Width, int Height, string? Type) Describe(byte[] bytes)
