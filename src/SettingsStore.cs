@@ -68,7 +68,7 @@ public sealed class SettingsStore:IDisposable
     private static void Validate(PluginSettings settings)
     {
         if(string.IsNullOrWhiteSpace(settings.DisplayName) || settings.DisplayName.Length>100
-           || string.IsNullOrWhiteSpace(settings.CallKey) || settings.CallKey.Length>100 || !Regex.IsMatch(settings.CallKey,"^[a-zA-Z][a-zA-Z0-9_-]*$")
+           || string.IsNullOrWhiteSpace(settings.CallKey) || settings.CallKey.Length>100 || !Regex.IsMatch(settings.CallKey,@"^[a-zA-Z][a-zA-Z0-9_-]*\z")
            || string.IsNullOrWhiteSpace(settings.Message) || settings.Message.Length>1000)
             throw new ArgumentException("请检查显示名称、英文调用标识和处理说明。");
     }
