@@ -1,16 +1,11 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using ImageSharp = SixLabors.ImageSharp.Image;
 using TG.Agent.Common.Imaging;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using TG.Agent.Common.Dtos.Cms;
-using TG.Agent.Common.Dtos.Plugins;
 using TG.Agent.Plugins;
 
 namespace HomeBanner.Server;

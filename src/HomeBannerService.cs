@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
-using HomeBanner.Server;
 using Microsoft.Extensions.DependencyInjection;
 using TG.Agent.Common.Dtos.Cms;
-using TG.Agent.Common.Dtos.Plugins;
 using TG.Agent.Plugins;
 
 namespace HomeBanner.Server;

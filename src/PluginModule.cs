@@ -1,15 +1,9 @@
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using ImageSharp=SixLabors.ImageSharp.Image;
-using TG.Agent.Common.Imaging;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using System.Security.Claims;
-using TG.Agent.Common.Dtos.Cms;
 using TG.Agent.Common.Dtos.Plugins;
 using TG.Agent.Plugins;
 namespace HomeBanner.Server;
