@@ -55,7 +55,7 @@ public static class HomeBannerBackground
                 throw new ArgumentException("底图仅支持 JPEG、PNG、WebP 或 GIF。");
             }
         }
-        catch (SixLabors.ImageSharp.UnknownImageFormatException ex) { throw new ArgumentException("底图格式无效。", ex); }
-        catch (SixLabors.ImageSharp.InvalidImageContentException ex) { throw new ArgumentException("底图内容无效。", ex); }
+        catch (UnknownImageFormatException ex) { throw new ArgumentException("底图格式无效。", ex); }
+        catch (InvalidImageContentException ex) { throw new ArgumentException("底图内容无效。", ex); }
     }
 }
