@@ -4,7 +4,7 @@ namespace HomeBanner.Server;
 /// Defaults are used when no settings file exists; they must satisfy SettingsStore.Validate,
 /// including the CallKey pattern.
 /// </summary>
-public sealed record PluginSettings(string DisplayName = "AI首页banner生成", string CallKey = "generate_cms_banner", string Message = "清晰、简洁、专业，准确呈现用户指定的文字与主题。");
+public sealed record PluginSettings(string DisplayName = PluginIdentity.Name, string CallKey = PluginIdentity.Tool, string Message = "清晰、简洁、专业，准确呈现用户指定的文字与主题。");
 
 /// <summary>
 /// Revision is the hex SHA-256 of the stored file, or empty when none exists; saves must echo the

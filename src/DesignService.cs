@@ -93,7 +93,7 @@ public sealed class DesignService
 
 public sealed class DesignTools(IServiceProvider services):IPluginToolProvider
 {
-    public string FeatureId=>"home-banner.core";
+    public string FeatureId=>PluginIdentity.Feature;
     public IEnumerable<AIFunction> GetTools()=>[
         AIFunctionFactory.Create(async([Description("设计要求，准确指定文字原文、风格，最多 4000 字。")]string requirement,[Description("输出文件名，不含路径。")]string fileName,[Description("图片替代文本。")]string altText,CancellationToken ct,[Description("输出宽度，32-4096 像素。")]int width=1920,[Description("输出高度，32-2160 像素。")]int height=600,[Description("Banner 底图的真实媒体库 URL；SVG 不需要。Banner 自动生底图时先调用 generate_cms_image。")]string? backgroundImageUrl=null,[Description("产品首图必填：媒体库中真实产品照片 URL，会实际传给图像编辑模型。")]string? productImageUrl=null,[Description("Banner 文字布局 left/right/center，与生底图约定一致；文字区域分别 x=0.06-0.52 / 0.48-0.94 / 0.18-0.82，均 y=0.15-0.85。")]string textPlacement="left",[Description("SVG 类型 icon 或 logo，无需底图。")]string designKind="logo")=>{
             // The tool always requires a background URL even though the SVG description says none
@@ -107,6 +107,6 @@ public sealed class DesignTools(IServiceProvider services):IPluginToolProvider
             // Serialized with the strict settings options; only media fields plus the requested
             // width and height are returned.
             return JsonSerializer.Serialize(new{media.Id,media.Url,media.OriginalUrl,media.FileName,media.ContentType,media.Length,width,height},SettingsStore.Json);
-        },"generate_cms_banner","用媒体库底图排版首页 Banner 标题、副标题，合成封面并另存媒体库。底图提示词须先约定 textPlacement 的留白；返回 id/url/originalUrl/fileName/contentType/length/width/height，不修改轮播，保存轮播时 showTitle=false。")
+        },PluginIdentity.Tool,"用媒体库底图排版首页 Banner 标题、副标题，合成封面并另存媒体库。底图提示词须先约定 textPlacement 的留白；返回 id/url/originalUrl/fileName/contentType/length/width/height，不修改轮播，保存轮播时 showTitle=false。")
     ];
 }

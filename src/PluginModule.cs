@@ -13,7 +13,7 @@ public sealed partial class PluginModule : IHotPluginModule
     /// <summary>
     /// The feature id here must match DesignTools.FeatureId for the tool to belong to this feature.
     /// </summary>
-    public PluginDescriptor Descriptor=>new("home-banner","AI首页banner生成","1.2.4","","",[new PluginFeature("home-banner.core","AI首页banner生成",[],true)],[]);
+    public PluginDescriptor Descriptor=>new(PluginIdentity.Id,PluginIdentity.Name,PluginIdentity.Version,"","",[new PluginFeature(PluginIdentity.Feature,PluginIdentity.Name,[],true)],[]);
 
     public void ConfigureServices(IServiceCollection services,IConfiguration configuration)
     {
