@@ -57,8 +57,7 @@ public sealed class DesignService
         // The five-minute limit is linked to the caller's token, so either source cancels the
         // work; the slot is released in finally whether generation succeeds, throws or times out.
         try{ timeout.CancelAfter(TimeSpan.FromMinutes(5));
-            var configuration=await settings.ReadAsync(timeout.Token);
-            _=configuration.Settings.Message;
+            await settings.ReadAsync(timeout.Token);
             // Resolved from the provider per call rather than injected, so HomeBannerService is
             // scoped to the same scope as this service.
             var result=await services.GetRequiredService<HomeBannerService>().GenerateAsync(new HomeBannerRequest(request.Requirement,request.Width,request.Height,request.BackgroundImageUrl,request.TextPlacement,request.ProductImageUrl),timeout.Token);
